@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -44,9 +46,17 @@ namespace NormeVio.WebPrint.Handler.Image
                         img = imageToPrint;
                     }
 
-                    using (XImage pdfImg = XImage.FromGdiPlusImage(img))
+                    using (var png = new MemoryStream())
                     {
-                        xGraphics.DrawImage(pdfImg, 15, 15);
+                        img.Save(png, ImageFormat.Png);
+                        png.Position = 0;
+                        // The PNG carries no resolution, so the size in points comes from the
+                        // image's own DPI.
+                        using (XImage pdfImg = XImage.FromStream(png))
+                        {
+                            xGraphics.DrawImage(pdfImg, 15, 15,
+                                img.Width * 72 / img.HorizontalResolution, img.Height * 72 / img.VerticalResolution);
+                        }
                     }
                 }
                 pdfDoc.Save(_outFile);

@@ -47,8 +47,10 @@ namespace NormeVio.WebPrint.Handler.Image
             // first, and then add the final backslash in to make sure
             // everything's OK.
 
-            // append final backslash if it wasn't there provided
-            if (!parentDir.EndsWith("\\")) parentDir += "\\";
+            parentDir = Path.GetFullPath(parentDir);
+
+            // append final separator if it wasn't there provided
+            if (!parentDir.EndsWith(Path.DirectorySeparatorChar.ToString())) parentDir += Path.DirectorySeparatorChar;
 
             // the name should already be clean - if it isn't, we aren't going to allow it
             string combinedStr = Path.Combine(parentDir, fname);
@@ -157,7 +159,7 @@ namespace NormeVio.WebPrint.Handler.Image
             
             if (cmdLine.RunUnitTests)
             {
-                RunUnitTests(cmdLine.TmpDir + "\\");
+                RunUnitTests(cmdLine.TmpDir + Path.DirectorySeparatorChar);
                 // Repeats the checks with a drive-only path, which has no trailing separator.
                 RunUnitTests("C:");
                 return;
