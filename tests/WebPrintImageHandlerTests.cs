@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using NormeVio.WebPrint.Handler.Image;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -139,6 +140,44 @@ namespace NormeVio.WebPrint.Handler.Tests
             Assert.Equal("STATUS preparing-job\nERROR-RAW Unable copy print data file when preparing print job.\n",
                 File.ReadAllText("3.status"));
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "x.png")));
+        }
+
+        [Fact]
+        public void SpooledJobIsPrintedToTheFilePrinter()
+        {
+            // The queue of stubs/file-printer.sh, which must be running.
+            const string queueFile = "/tmp/WebPrint_Test.ps";
+            File.Delete(queueFile);
+            NewJobFolder();
+            WriteJob("42", "small.png", "printer=WebPrint_Test\nprint-as-name=holiday photo.png\ncopies=2\n#END\n");
+
+            WebPrintImageHandler.RunHandler(new[] { "42" });
+
+            Assert.EndsWith("STATUS render-success\n", File.ReadAllText("42.status"));
+            // CUPS prints asynchronously.
+            string ps = "";
+            for (int i = 0; i < 120 && !ps.Contains("%%EOF"); i++)
+            {
+                Thread.Sleep(500);
+                ps = File.Exists(queueFile) ? File.ReadAllText(queueFile) : "";
+            }
+            Assert.Contains("%%Pages: 2", ps);
+            // 600x300 px at 150 dpi: 288x144 pt.
+            Match box = Regex.Match(ps, @"%%PageBoundingBox: (\d+) (\d+) (\d+) (\d+)");
+            Assert.True(box.Success);
+            Assert.Equal(288, int.Parse(box.Groups[3].Value) - int.Parse(box.Groups[1].Value));
+            Assert.Equal(144, int.Parse(box.Groups[4].Value) - int.Parse(box.Groups[2].Value));
+        }
+
+        [Fact]
+        public void UnknownPrinterEndsInRenderError()
+        {
+            NewJobFolder();
+            File.Copy(Path.Combine(DataDir, "small.png"), "x.png");
+
+            WebPrintImageHandler.RunHandler(new[] { "-test", "", "No_Such_Printer", "x.png" });
+
+            Assert.EndsWith("STATUS render-error\n", File.ReadAllText("1234.status"));
         }
 
         [Theory]

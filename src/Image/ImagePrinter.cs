@@ -68,27 +68,25 @@ namespace NormeVio.WebPrint.Handler.Image
         }
 
         /// <summary>
-        /// Draws at the page origin at the image's own DPI, so the scaled copy lands at its fitted
-        /// size.
+        /// Draws at the page origin at the image's own DPI (the page unit is hundredths of an
+        /// inch), so the scaled copy lands at its fitted size.
         /// </summary>
         private void PrintPageEvent(object o, PrintPageEventArgs e)
         {
             _logger.Debug("PrintPageEvent drawing image for: {0}", _printFile);
-            e.Graphics.DrawImage(_image, 0, 0);
+            e.Graphics.DrawImage(_image, 0, 0,
+                _image.Width * 100f / _image.HorizontalResolution, _image.Height * 100f / _image.VerticalResolution);
         }
 
         private System.Drawing.Image ResizeOrRotateImageToFit(PrintDocument pd, System.Drawing.Image imageIn)
         {
 
-            float height;
-            float width;
-            // Measured in inches so the values match ImageTransform's pixel/DPI sizes.
-            using (var outputDeviceGraphics = pd.PrinterSettings.CreateMeasurementGraphics())
-            {
-                outputDeviceGraphics.PageUnit = System.Drawing.GraphicsUnit.Inch;
-                height = outputDeviceGraphics.VisibleClipBounds.Height;
-                width = outputDeviceGraphics.VisibleClipBounds.Width;
-            }
+            // Measured in inches so the values match ImageTransform's pixel/DPI sizes: the paper
+            // size is in hundredths of an inch, taken in the page's current orientation.
+            var paperSize = pd.DefaultPageSettings.PaperSize;
+            bool landscape = pd.DefaultPageSettings.Landscape;
+            float height = (landscape ? paperSize.Width : paperSize.Height) / 100f;
+            float width = (landscape ? paperSize.Height : paperSize.Width) / 100f;
 
             var tf = new ImageTransform(imageIn, height, width);
             
