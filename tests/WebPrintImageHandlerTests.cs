@@ -131,14 +131,16 @@ namespace NormeVio.WebPrint.Handler.Tests
             WriteJob("1", "small.png", "printer=Office\nprint-as-name=a.png\n");
             WriteJob("2", null, "printer=Office\nprint-as-name=a.png\n#END\n");
             WriteJob("3", "small.png", "printer=Office\nprint-as-name=../x.png\n#END\n");
+            WriteJob("4", "small.png", "printer=Office\nprint-as-name=a\0b.png\n#END\n");
 
-            foreach (string id in new[] { "1", "2", "3" })
+            foreach (string id in new[] { "1", "2", "3", "4" })
                 WebPrintImageHandler.RunHandler(new[] { id });
 
             Assert.Equal("ERROR-RAW Unable to parse job metadata file\n", File.ReadAllText("1.status"));
             Assert.Equal("ERROR-RAW Print data file does not exist.\n", File.ReadAllText("2.status"));
             Assert.Equal("STATUS preparing-job\nERROR-RAW Unable copy print data file when preparing print job.\n",
                 File.ReadAllText("3.status"));
+            Assert.Equal(File.ReadAllText("3.status"), File.ReadAllText("4.status"));
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "x.png")));
         }
 

@@ -53,7 +53,7 @@ namespace NormeVio.WebPrint.Handler.Image
             {
                 var imageToPrint = ResizeOrRotateImageToFit(pd, _image);
                 // When a resized copy is made the loaded image is disposed here and again in
-                // finally; the copy is not disposed afterwards.
+                // finally, where the copy is disposed too.
                 if (imageToPrint != _image)
                 {
                     _image.Dispose();
@@ -63,6 +63,7 @@ namespace NormeVio.WebPrint.Handler.Image
             }
             finally
             {
+                _image.Dispose();
                 loadedImage.Dispose();
             }
         }

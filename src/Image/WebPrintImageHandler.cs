@@ -131,11 +131,10 @@ namespace NormeVio.WebPrint.Handler.Image
       {
         string junction = Path.Combine(dir, "junction");
         string woof = Path.Combine(dir, "woof");
-        // The cmd processes are started without waiting, so the junction may not exist yet when it
-        // is checked.
-        Process.Start("cmd.exe", "/c rmdir /Q \"" + junction + "\"");
-        Process.Start("cmd.exe", "/c mkdir \"" + woof + "\"");
-        Process.Start("cmd.exe", "/c mklink /J \"" + junction + "\" \"" + woof + "\"");
+        // Each cmd process is waited for, so the junction exists when it is checked.
+        Process.Start("cmd.exe", "/c rmdir /Q \"" + junction + "\"").WaitForExit();
+        Process.Start("cmd.exe", "/c mkdir \"" + woof + "\"").WaitForExit();
+        Process.Start("cmd.exe", "/c mklink /J \"" + junction + "\" \"" + woof + "\"").WaitForExit();
         PathCombineCheck(junction, "f");
         Console.WriteLine("PathCombineCheck on junction check FAIL");
       }
@@ -208,7 +207,7 @@ namespace NormeVio.WebPrint.Handler.Image
                 printFile = PathCombineCheck(cmdLine.TmpDir, jobMD.PrintAsName);
                 File.Copy(data, printFile, true);
             }
-            catch(IOException ex) {
+            catch(Exception ex) {
                 logger.Error("Unable to copy data file {0} to file {1}\\{2} error: {3}", 
                     data, cmdLine.TmpDir, jobMD.PrintAsName, ex.Message);
                 status.AppendError("Unable copy print data file when preparing print job.");
