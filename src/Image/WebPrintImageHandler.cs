@@ -130,11 +130,11 @@ namespace NormeVio.WebPrint.Handler.Image
       try
       {
         string junction = Path.Combine(dir, "junction");
-        string woof = Path.Combine(dir, "woof");
+        string junctionTarget = Path.Combine(dir, "woof");
         // Each cmd process is waited for, so the junction exists when it is checked.
         Process.Start("cmd.exe", "/c rmdir /Q \"" + junction + "\"").WaitForExit();
-        Process.Start("cmd.exe", "/c mkdir \"" + woof + "\"").WaitForExit();
-        Process.Start("cmd.exe", "/c mklink /J \"" + junction + "\" \"" + woof + "\"").WaitForExit();
+        Process.Start("cmd.exe", "/c mkdir \"" + junctionTarget + "\"").WaitForExit();
+        Process.Start("cmd.exe", "/c mklink /J \"" + junction + "\" \"" + junctionTarget + "\"").WaitForExit();
         PathCombineCheck(junction, "f");
         Console.WriteLine("PathCombineCheck on junction check FAIL");
       }
@@ -213,7 +213,7 @@ namespace NormeVio.WebPrint.Handler.Image
                 status.AppendError("Unable copy print data file when preparing print job.");
                 return;
             }
-            IDocumentProcessor imagePrinter;
+            IDocumentProcessor documentProcessor;
             // PDF conversion reads the original data file, while printing uses the renamed copy.
             if (jobMD.ConvertToPdf)
             {
@@ -228,17 +228,17 @@ namespace NormeVio.WebPrint.Handler.Image
                     status.AppendError("Unable to create path for converted pdf job.");
                     return;
                 }
-                imagePrinter = new ImageToPdf(data, convertedDataFile, jobMD, logger);
+                documentProcessor = new ImageToPdf(data, convertedDataFile, jobMD, logger);
             }
             else
             {
-                imagePrinter = new ImagePrinter(printFile, jobMD, logger);
+                documentProcessor = new ImagePrinter(printFile, jobMD, logger);
             }
 
             try
             {
                 status.AppendStatus(Status.WP_STATUS_RENDER_RUNNING);
-                imagePrinter.Render();
+                documentProcessor.Render();
                 status.AppendStatus(Status.WP_STATUS_RENDER_SUCCESS);
             }
             catch (Exception ex)
