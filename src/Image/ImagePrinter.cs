@@ -22,8 +22,7 @@ namespace NormeVio.WebPrint.Handler.Image
 
         public void Render()
         {
-            PrintDocument pd;
-            pd = new PrintDocument();
+            PrintDocument pd = new PrintDocument();
             var printerSettings = new PrinterSettings();
             printerSettings.PrintFileName = _printFile;
             // The printer name must be resolved before the page area can be measured in
@@ -85,9 +84,9 @@ namespace NormeVio.WebPrint.Handler.Image
             // Measured in inches so the values match ImageTransform's pixel/DPI sizes: the paper
             // size is in hundredths of an inch, taken in the page's current orientation.
             var paperSize = pd.DefaultPageSettings.PaperSize;
-            bool landscape = pd.DefaultPageSettings.Landscape;
-            float height = (landscape ? paperSize.Width : paperSize.Height) / 100f;
-            float width = (landscape ? paperSize.Height : paperSize.Width) / 100f;
+            bool isLandscape = pd.DefaultPageSettings.Landscape;
+            float height = (isLandscape ? paperSize.Width : paperSize.Height) / 100f;
+            float width = (isLandscape ? paperSize.Height : paperSize.Width) / 100f;
 
             var tf = new ImageTransform(imageIn, height, width);
             
@@ -99,7 +98,6 @@ namespace NormeVio.WebPrint.Handler.Image
             // Rotation here only flips page orientation; the image pixels are left unturned.
             if (tf.Rotate)
             {
-                bool isLandscape = pd.DefaultPageSettings.Landscape;
                 _logger.Debug("Setting landscape={0} to better fit image", !isLandscape);
                 pd.DefaultPageSettings.Landscape = !isLandscape;
             }
